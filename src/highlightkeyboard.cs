@@ -301,4 +301,113 @@ namespace OysterToolkitSetup
             return v.Replace('-', '.');
         }
     }
+
+    internal static class Runner
+    {
+        /// <summary>
+        /// Runs the embedded install.ps1 with an action (install or uninstall) and a comma-separated
+        /// id list, adds every line it prints to log, and returns its exit code. After a run that
+        /// returned 0 the version stamps follow: install stamps each named id, uninstall drops it.
+        /// </summary>
+        public static int RunBlocking(string action, string ids, StringBuilder log)
+        {
+            string script = Path.Combine(Path.GetTempPath(), "OysterToolkit-" + Guid.NewGuid().ToString("N") + ".ps1");
+            try
+            {
+                File.WriteAllText(script, Manifest.Resource("install.ps1"));
+                ProcessStartInfo psi = new ProcessStartInfo("powershell.exe",
+                    "-NoProfile -ExecutionPolicy Bypass -File \"" + script + "\" " + action + " \"" + ids + "\"");
+                psi.CreateNoWindow = true;
+                psi.UseShellExecute = false;
+                psi.RedirectStandardOutput = true;
+                psi.RedirectStandardError = true;
+                int rc;
+                using (Process p = new Process())
+                {
+                    // Output and errors arrive on two threads, so the log is locked.
+                    DataReceivedEventHandler add = delegate(object s, DataReceivedEventArgs e)
+                    {
+                        if (e.Data != null) lock (log) log.AppendLine(e.Data);
+                    };
+                    p.StartInfo = psi;
+                    p.OutputDataReceived += add;
+                    p.ErrorDataReceived += add;
+                    p.Start();
+                    p.BeginOutputReadLine();
+                    p.BeginErrorReadLine();
+                    p.WaitForExit();
+                    rc = p.ExitCode;
+                }
+                if (rc == 0) Stamp(action, ids);
+                return rc;
+            }
+            catch (Exception ex)
+            {
+                lock (log) log.AppendLine("The installer couldn't run: " + ex.Message);
+                return 1;
+            }
+            finally
+            {
+                try { File.Delete(script); } catch { }
+            }
+        }
+
+        private static void Stamp(string action, string ids)
+        {
+            Manifest m = Manifest.Load();
+            Dictionary<string, string> d = Manifest.Parse(File.Exists(Manifest.VersionFile) ? File.ReadAllText(Manifest.VersionFile) : "");
+            foreach (string t in ids.Split(','))
+            {
+                string id = t.Trim();
+                if (action == "uninstall") { d.Remove(id); continue; }
+                foreach (ToolInfo info in m.Tools)
+                    if (info.Id.Equals(id, StringComparison.OrdinalIgnoreCase)) d[info.Id] = info.Version;
+            }
+            StringBuilder text = new StringBuilder();
+            foreach (KeyValuePair<string, string> p in d) text.AppendLine(p.Key + " = " + p.Value);
+            Directory.CreateDirectory(Program.Root);
+            File.WriteAllText(Manifest.VersionFile, text.ToString());
+        }
+    }
+
+    internal static class OysterGlyphs
+    {
+        /// <summary>
+        /// An .ico whose entries are PNGs of draw(size) for 16, 32, 48 and 256 pixels. The
+        /// directory stores 256 as 0.
+        /// </summary>
+        public static void WriteIco(string path, Func<int, System.Drawing.Bitmap> draw)
+        {
+            int[] sizes = { 16, 32, 48, 256 };
+            List<byte[]> images = new List<byte[]>();
+            foreach (int size in sizes)
+            {
+                using (System.Drawing.Bitmap b = draw(size))
+                using (MemoryStream ms = new MemoryStream())
+                {
+                    b.Save(ms, System.Drawing.Imaging.ImageFormat.Png);
+                    images.Add(ms.ToArray());
+                }
+            }
+            using (BinaryWriter w = new BinaryWriter(File.Create(path)))
+            {
+                w.Write((short)0);
+                w.Write((short)1);
+                w.Write((short)sizes.Length);
+                int offset = 6 + 16 * sizes.Length;
+                for (int i = 0; i < sizes.Length; i++)
+                {
+                    w.Write((byte)(sizes[i] % 256));
+                    w.Write((byte)(sizes[i] % 256));
+                    w.Write((short)0);      // no palette, reserved
+                    w.Write((short)1);      // planes
+                    w.Write((short)32);     // bits per pixel
+                    w.Write(images[i].Length);
+                    w.Write(offset);
+                    offset += images[i].Length;
+                }
+                foreach (byte[] png in images) w.Write(png);
+            }
+        }
+    }
 }
