@@ -152,10 +152,12 @@ namespace OysterToolkitSetup
                 Pump(400);
                 // Indices 0 and 1 give the primary screen's width and height. The cursor is parked
                 // in a corner away from the window, e.g. 1920×1080 gives (1917, 1077), or (3,
-                // 1077) when the window covers that corner.
+                // 1077) when the window covers that corner. The window's bounds are in
+                // device-independent units and are scaled to pixels before the comparison.
                 Rect screen = new Rect(0, 0, GetSystemMetrics(0), GetSystemMetrics(1));
                 Point arrow = new Point(screen.Right - 3, screen.Bottom - 3);
                 Rect wr = new Rect(w.Left, w.Top, w.ActualWidth, w.ActualHeight);
+                wr.Transform(PresentationSource.FromVisual(w).CompositionTarget.TransformToDevice);
                 if (wr.Contains(arrow)) arrow = new Point(3, screen.Bottom - 3);
 
                 // The cursor is parked before the snapshots, so no button is captured while
