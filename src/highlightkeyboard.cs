@@ -142,7 +142,7 @@ namespace OysterToolkitSetup
 
         private static int MakeIcon(string path)
         {
-            OysterGlyphs.WriteIco(path, new Func<int, System.Drawing.Bitmap>(Ui.DrawLogo));
+            OysterGlyphs.WriteIco(path, Ui.DrawLogo);
             return 0;
         }
     }
@@ -270,7 +270,7 @@ namespace OysterToolkitSetup
 
                 // Removes the entry left under the older name; false means no error when it is
                 // absent.
-                Registry.CurrentUser.DeleteSubKeyTree(Program.UninstallKey.Replace("OysterToolkit", "WindowsUnlockedToolkit"), false);
+                Registry.CurrentUser.DeleteSubKeyTree(Program.UninstallKey.Replace("OysterToolkit", Program.LegacyName), false);
             }
             catch { }
         }
