@@ -52,9 +52,9 @@ namespace OysterToolkitSetup {
                 }
 
                 // both themes
-                foreach (bool theme in new[] { false, true }) {
-                    Ui.LoadTheme(app, theme);
-                    string suffix = theme ? "-dark" : "";
+                foreach (bool dark in new[] { false, true }) {
+                    Ui.LoadTheme(app, dark);
+                    string suffix = dark ? "-dark" : "";
 
                     // every visual state of the setup window
                     var vm = new SetupVm(manifest, false);
@@ -68,7 +68,7 @@ namespace OysterToolkitSetup {
                     // The dark theme renders only the choose screen. The later states are rendered
                     // only in light. Each command acts on the state left by the one before, so the
                     // order matters.
-                    if (!theme) {
+                    if (!dark) {
                         vm.SampleInstalled();
                         Save(view, Path.Combine(outDir, "setup-update.png"), report);
                         vm.LinkCommand.Execute(null);
@@ -83,10 +83,10 @@ namespace OysterToolkitSetup {
 
                 // The theme loop ends on dark, so light is loaded again for the focus test.
                 Ui.LoadTheme(app, false);
-                var win = new SetupVm(manifest, false);
-                foreach (ToolItem tool in win.Tools) { tool.Installed = null; tool.SetQuiet(true); }
-                Window setupWin = Ui.BuildWindow(win);
-                win.Sample("choose");
+                var setupVm = new SetupVm(manifest, false);
+                foreach (ToolItem tool in setupVm.Tools) { tool.Installed = null; tool.SetQuiet(true); }
+                Window setupWin = Ui.BuildWindow(setupVm);
+                setupVm.Sample("choose");
                 // A fixed position keeps the focus test's window in the same place on every run.
                 setupWin.WindowStartupLocation = WindowStartupLocation.Manual;
                 setupWin.Left = 16; setupWin.Top = 16;
@@ -119,11 +119,10 @@ namespace OysterToolkitSetup {
         /// </summary>
         static FrameworkElement Detach(Window w) {
             var view = (FrameworkElement)w.Content;
-            object dc = w.DataContext;
             // An element has only one logical parent, so the window has to give it up first. The
             // data context no longer inherits from the window and is copied across.
             w.Content = null;
-            view.DataContext = dc;
+            view.DataContext = w.DataContext;
             // Resource references look the keys up through resources, not once here.
             view.SetResourceReference(TextElement.FontFamilyProperty, "UiFont");
             view.SetResourceReference(TextElement.ForegroundProperty, "Ink");
