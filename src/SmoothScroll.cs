@@ -85,10 +85,10 @@ namespace OysterToolkitSetup {
         static void Wheel(ScrollViewer sv, int delta) {
             // A fresh event is built so the outer viewer can glide through OnWheel. Handled then
             // shows whether it did.
-            var miss = new MouseWheelEventArgs(Mouse.PrimaryDevice, Environment.TickCount, delta);
-            miss.RoutedEvent = UIElement.MouseWheelEvent;
-            OnWheel(sv, miss);
-            if (miss.Handled) return;
+            var forwarded = new MouseWheelEventArgs(Mouse.PrimaryDevice, Environment.TickCount, delta);
+            forwarded.RoutedEvent = UIElement.MouseWheelEvent;
+            OnWheel(sv, forwarded);
+            if (forwarded.Handled) return;
             if (sv.ScrollableHeight > 0)
                 for (int i = 0; i < 3; i++) { if (delta > 0) sv.LineUp(); else sv.LineDown(); }
             else { ScrollViewer outer = Outer(sv); if (outer != null) Wheel(outer, delta); }
